@@ -676,7 +676,10 @@ namespace CommonUtil.RabbitMQ
             }
             try
             {
-                if (this.connectionReceive != null) { this.connectionReceive.Close();this.connectionReceive.Dispose(); }
+                // Closing raises ConnectionShutdown, whose reconnect may already have set a new
+                // connectionReceive; only the connection that was open here is disposed.
+                var connection = this.connectionReceive;
+                if (connection != null) { connection.Close();connection.Dispose(); }
             }
             catch
             {
