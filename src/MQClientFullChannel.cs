@@ -509,7 +509,8 @@ namespace CommonUtil.RabbitMQ
                 this.connectionReceive = factory.CreateConnection();
                 // On shutdown the order is fixed: report DisConnected, close and dispose the old
                 // channel and connection, wait reConnectTime milliseconds, then build everything
-                // again. A reConnectTime of 0 or less means no manual reconnect.
+                // again. A reConnectTime of 0 or less means no manual reconnect. A close that this
+                // client made itself (Close, Dispose, or the catch below) is not reconnected here.
                 this.connectionReceive.ConnectionShutdown += (o, e) =>
                 {
                     Task.Run(() => {
@@ -525,7 +526,7 @@ namespace CommonUtil.RabbitMQ
                     });
                     DisConnected(param);
                     this.Close();
-                    if (this.reConnectTime> 0)
+                    if (this.reConnectTime> 0 && e.Initiator != ShutdownInitiator.Application)
                     {
                         // The wait blocks the thread that raised the event until the delay has
                         // passed.
@@ -537,8 +538,13 @@ namespace CommonUtil.RabbitMQ
                 this.channelReceive = this.connectionReceive.CreateModel();
                 // The exchange and binding match the dead-letter settings in SendDelayMessage.
                 // Expired delay messages are routed with the key mqname, so they arrive in this
-                // queue.
+                // queue. A named queue is declared the way SendMessage declares it, so that the bind
+                // also works before any message was sent to it.
                 this.channelReceive.ExchangeDeclare("exchange-direct", "direct");
+                if (!string.IsNullOrWhiteSpace(mqname))
+                {
+                    this.channelReceive.QueueDeclare(mqname, true, false, false, null);
+                }
                 this.channelReceive.QueueBind(mqname, "exchange-direct",mqname);
                 var consumer = new EventingBasicConsumer(this.channelReceive);
                 consumer.Received += this.consumer_Received;
@@ -562,13 +568,14 @@ namespace CommonUtil.RabbitMQ
                 });
                 // The failure path follows the same close, wait and retry order as the shutdown
                 // handler. Retries continue while reConnectTime is positive, and RetryCount is not
-                // consulted.
+                // consulted. Each retry runs on a new task, so failed attempts don't pile up on the
+                // stack.
                 DisConnected(param);
                 this.Close();
                 if (this.reConnectTime > 0)
                 {
                     System.Threading.Tasks.Task.Delay(this.reConnectTime).Wait();
-                    this.ConnectInit(param);
+                    Task.Run(() => this.ConnectInit(param));
                 }
             }
         }
@@ -657,6 +664,9 @@ namespace CommonUtil.RabbitMQ
             catch (Exception ex)
             {
                 LogUtil.Error("接收消息出错:" + ex.ToString(), "MQClientFullChannel");
+                // A handler that throws leaves the delivery unsettled, which would stop the
+                // consumer at prefetch 1; it is rejected like one that never calls Confirm.
+                this.channelReceive.BasicReject(e.DeliveryTag, false);
             }
         }
         /// <summary>

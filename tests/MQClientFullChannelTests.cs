@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using CommonUtil.RabbitMQ;
 using RabbitMQ.Client;
 using Xunit;
@@ -30,20 +32,21 @@ namespace CommonUtil.Tests
         }
 
         /// <summary>
-        /// Ready messages in the queue, read with the client library directly.
+        /// Runs work on a channel of the client library's own, beside the client under test.
         /// </summary>
-        private static uint MessageCount(string queue)
+        private static T Broker<T>(Func<IModel, T> work)
         {
             var factory = new ConnectionFactory { HostName = "localhost", UserName = "guest", Password = "guest" };
             using (var connection = factory.CreateConnection())
             using (var channel = connection.CreateModel())
             {
-                return channel.MessageCount(queue);
+                return work(channel);
             }
         }
 
         /// <summary>
-        /// A client whose handler records each message and settles it with Confirm or Fail.
+        /// A client whose handler records each message and settles it with Confirm or Fail, or
+        /// throws for the message "throw".
         /// </summary>
         private static MQClientFullChannel Consumer(string queue, List<string> received, bool confirm = true)
         {
@@ -53,6 +56,10 @@ namespace CommonUtil.Tests
                 lock (received)
                 {
                     received.Add(m.Content + "|" + m.RoutingKey);
+                }
+                if (m.Content == "throw")
+                {
+                    throw new InvalidOperationException(m.Content);
                 }
                 if (confirm)
                 {
@@ -83,7 +90,7 @@ namespace CommonUtil.Tests
 
             Assert.Equal(new[] { "one|" + queue, "two|" + queue }, received);
             // Unacknowledged messages would be back in the queue once the consumer closed.
-            Assert.Equal(0u, MessageCount(queue));
+            Assert.Equal(0u, Broker(c => c.MessageCount(queue)));
         }
 
         [Fact]
@@ -92,9 +99,13 @@ namespace CommonUtil.Tests
             var queue = NewQueue();
             var received = new List<string>();
             var client = Consumer(queue, received);
-            // A send time already past is sent at once, which also declares the queue for Connect.
-            Assert.Equal("ok", client.SendDelayMessage(0, "past", DateTime.Now.AddSeconds(-1)));
+            var connected = false;
+            client.OnConnected += p => connected = true;
+            // Nothing was sent to the queue yet, so Connect has to declare it.
             Assert.Equal("ok", client.Connect(0));
+            Assert.True(WaitFor(() => connected));
+            // A send time already past is sent at once.
+            Assert.Equal("ok", client.SendDelayMessage(0, "past", DateTime.Now.AddSeconds(-1)));
             Assert.True(WaitFor(() => received.Count == 1, 2000));
 
             Assert.Equal("ok", client.SendDelayMessage(0, "later", DateTime.Now.AddSeconds(2)));
@@ -127,14 +138,16 @@ namespace CommonUtil.Tests
             var queue = NewQueue();
             var received = new List<string>();
             var client = Consumer(queue, received, false);
+            // A handler that throws must not hold up the next message.
+            Assert.Equal("ok", client.SendMessage(0, "throw"));
             Assert.Equal("ok", client.SendMessage(0, "bad"));
             Assert.Equal("ok", client.Connect(0));
-            Assert.True(WaitFor(() => received.Count == 1));
+            Assert.True(WaitFor(() => received.Count == 2));
             Thread.Sleep(500);
             client.Close();
 
-            Assert.Single(received);
-            Assert.Equal(0u, MessageCount(queue));
+            Assert.Equal(2, received.Count);
+            Assert.Equal(0u, Broker(c => c.MessageCount(queue)));
         }
 
         [Fact]
@@ -154,7 +167,34 @@ namespace CommonUtil.Tests
         }
 
         [Fact]
-        public void CloseRaisesDisconnectedAndClientReconnects()
+        public void FailedConnectIsRetriedOneAttemptAtATime()
+        {
+            var queue = NewQueue();
+            // The same name declared non-durable makes Connect fail after its connection opened.
+            Broker(c => c.QueueDeclare(queue, false, false, false, null));
+            var connected = 0;
+            var disconnected = 0;
+            var client = new MQClientFullChannel(queue);
+            client.reConnectTime = 200;
+            client.OnConnected += p => Interlocked.Increment(ref connected);
+            client.OnDisConnected += p => Interlocked.Increment(ref disconnected);
+            MQClientFullChannel.MQClientParam param;
+            Assert.Equal("ok", client.GetParam(0, out param));
+
+            // A failed attempt returns; the retries don't nest inside it.
+            Assert.True(Task.Run(() => client.ConnectInit(param)).Wait(5000));
+            Assert.True(WaitFor(() => disconnected >= 4));
+            Broker(c => c.QueueDelete(queue));
+            Assert.True(WaitFor(() => connected == 1));
+            Thread.Sleep(1000);
+            Assert.Equal(1, connected);
+
+            client.reConnectTime = 0;
+            client.Close();
+        }
+
+        [Fact]
+        public void BrokerCloseReconnectsAndCloseStops()
         {
             var queue = NewQueue();
             var received = new List<string>();
@@ -168,15 +208,17 @@ namespace CommonUtil.Tests
             Assert.Equal("ok", client.Connect(0));
             Assert.True(WaitFor(() => connected == 1 && received.Count == 1));
 
-            client.Close();
-            WaitFor(() => connected == 2);
-            Assert.Equal((1, 2), (disconnected, connected));
+            // Closing the dead channel takes the client library about 10 s before the reconnect.
+            Process.Start("rabbitmqctl", new[] { "close_all_connections", "--global", "test" }).WaitForExit();
+            Assert.True(WaitFor(() => connected == 2, 20000));
+            Assert.Equal(1, disconnected);
             Assert.Equal("ok", client.SendMessage(0, "after"));
             Assert.True(WaitFor(() => received.Count == 2));
             Assert.Equal("after|" + queue, received[1]);
 
-            client.reConnectTime = 0;
             client.Close();
+            Thread.Sleep(1000);
+            Assert.Equal((2, 2), (disconnected, connected));
         }
     }
 }
