@@ -304,9 +304,9 @@ namespace CommonUtil.RabbitMQ
                 // Example: a send time 90 seconds ahead gives 90000 ms. The message TTL is 90000,
                 // and the holding queue expires at 90000 + 300000 = 390000 ms, five minutes after
                 // the message should have left it.
-                var seconds = (sendtime - DateTime.Now).TotalMilliseconds;
+                var totalMilliseconds = (sendtime - DateTime.Now).TotalMilliseconds;
                 // The value is rounded to whole milliseconds before it is parsed as Int64.
-                var millionseconds = Int64.Parse(seconds.ToString("f0"));
+                var milliseconds = Int64.Parse(totalMilliseconds.ToString("f0"));
                 var factory = new ConnectionFactory();
                 factory.HostName = param.HostName;
                 factory.UserName = param.UserName;
@@ -318,8 +318,8 @@ namespace CommonUtil.RabbitMQ
                     using (var channel = connection.CreateModel())
                     {
                         Dictionary<string, object> args = new Dictionary<string, object>();
-                        args.Add("x-expires", millionseconds+5*60*1000);//5分钟
-                        args.Add("x-message-ttl", millionseconds);//从发送消息的时间开始计算
+                        args.Add("x-expires", milliseconds+5*60*1000);//5分钟
+                        args.Add("x-message-ttl", milliseconds);//从发送消息的时间开始计算
                         // When the TTL runs out, the broker republishes the message to
                         // exchange-direct with routing key mqname. It reaches mqname only after
                         // ConnectInit has bound that queue.
