@@ -232,9 +232,9 @@ namespace CommonUtil.RabbitMQ
                 // for the log write.
                 Task.Run(() =>
                 {
-                    LogUtil.Error(ex.Message.ToString(), this.logName);
+                    LogUtil.Error(ex.Message, this.logName);
                 });
-                return ex.Message.ToString();
+                return ex.Message;
             }
         }
         /// <summary>
@@ -624,9 +624,9 @@ namespace CommonUtil.RabbitMQ
             {
                 Task.Run(() =>
                 {
-                    LogUtil.Error("Connect(int mode):" + ex.Message.ToString(),"MQClientFullChannel");
+                    LogUtil.Error("Connect(int mode):" + ex.Message,"MQClientFullChannel");
                 });
-                return ex.Message.ToString();
+                return ex.Message;
             }
             return "ok";
         }
@@ -641,8 +641,8 @@ namespace CommonUtil.RabbitMQ
             {
                 var result = new EventMessageResultCluster();
                 var message = Encoding.UTF8.GetString(e.Body);
-                result.ConsumerTag = e?.ConsumerTag?.ToString();
-                result.RoutingKey = e?.RoutingKey?.ToString();
+                result.ConsumerTag = e?.ConsumerTag;
+                result.RoutingKey = e?.RoutingKey;
                 result.Topic = "";
                 result.Content = message;
                 if (this._onMessage != null)
@@ -766,7 +766,7 @@ namespace CommonUtil.RabbitMQ
                 }
             }catch(Exception ex)
             {
-                return "MQ集群参数设置不正确!" + ex.Message.ToString();
+                return "MQ集群参数设置不正确!" + ex.Message;
             }
             if (param == null)
             {
@@ -826,7 +826,7 @@ namespace CommonUtil.RabbitMQ
                     }
                 }catch(Exception ex)
                 {
-                    LogUtil.Error("MQ集群参数设置不正确:" + ex.Message.ToString(), "MQClientFullChannel");
+                    LogUtil.Error("MQ集群参数设置不正确:" + ex.Message, "MQClientFullChannel");
                     continue;
                 }
                 // The list is created only when the first usable entry arrives. This is why
